@@ -150,10 +150,7 @@ namespace Lib.Log
                                 LogManager.Configuration.AddTarget(moduleName, wrapper);
                             }
 
-                            // The rule routes to the inner file target, not the wrapper, so events
-                            // reach the file directly and the queue or buffer registered below is
-                            // bypassed by this rule.
-                            LogManager.Configuration.AddRule(LogLevel.Debug, LogLevel.Fatal, target, moduleName);
+                            LogManager.Configuration.AddRule(LogLevel.Debug, LogLevel.Fatal, wrapper, moduleName);
                             LogManager.Configuration.AddTarget(moduleName, wrapper);
                             LogManager.ReconfigExistingLoggers();
                         }

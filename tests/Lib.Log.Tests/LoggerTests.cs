@@ -79,6 +79,20 @@ namespace Lib.Log.Tests
         }
 
         [Fact]
+        public void BufferedModeWritesOnlyOnFlush()
+        {
+            var folder = NewFolder();
+            Logger.Init(folder, false);
+            Logger.Info("Buffered", "one");
+            Logger.Info("Buffered", "two");
+
+            var path = Path.Combine(folder, "Buffered");
+            Assert.True(!File.Exists(path) || new FileInfo(path).Length == 0);
+            Logger.Flush();
+            Assert.Equal(2, ReadLines(folder, "Buffered").Length);
+        }
+
+        [Fact]
         public void DisposeWritesPendingLinesAndLaterMessagesGoNowhere()
         {
             var folder = NewFolder();
