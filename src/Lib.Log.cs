@@ -104,7 +104,7 @@ namespace Lib.Log
 
         public static string GetUserPath()
         {
-            return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Simplylive";
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Simplylive");
         }
 
         internal static NLog.Logger CreateLogger(string moduleName)
@@ -135,7 +135,11 @@ namespace Lib.Log
                             WrapperTargetBase wrapper;
                             if (_isAsync)
                             {
-                                wrapper = new AsyncTargetWrapper(moduleName, target) { ForceLockingQueue = true };
+                                wrapper = new AsyncTargetWrapper(moduleName, target)
+                                {
+                                    ForceLockingQueue = true,
+                                    OverflowAction = AsyncTargetWrapperOverflowAction.Block
+                                };
                             }
                             else
                             {

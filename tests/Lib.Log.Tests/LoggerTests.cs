@@ -70,12 +70,13 @@ namespace Lib.Log.Tests
         {
             var folder = NewFolder();
             Logger.Init(folder);
-            Parallel.For(0, 400, new ParallelOptions { MaxDegreeOfParallelism = 8 },
+            // More lines than the async queue holds (10000), so none may be dropped when it is full.
+            Parallel.For(0, 20000, new ParallelOptions { MaxDegreeOfParallelism = 8 },
                 i => Logger.Info("Threads", "line " + i));
             Logger.Flush();
 
             Assert.Single(Directory.GetFiles(folder));
-            Assert.Equal(400, ReadLines(folder, "Threads").Distinct().Count());
+            Assert.Equal(20000, ReadLines(folder, "Threads").Distinct().Count());
         }
 
         [Fact]
@@ -115,7 +116,7 @@ namespace Lib.Log.Tests
         [Fact]
         public void UserPathIsUnderLocalApplicationData()
         {
-            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Simplylive",
+            Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Simplylive"),
                 Logger.GetUserPath());
         }
     }
