@@ -17,7 +17,7 @@ namespace Lib.Log
         private static string LogRoot;
 
         private static readonly ConcurrentDictionary<string, NLog.Logger> _dictionaryLog;
-        private static readonly string windowsidentity;
+        private static readonly string _userDomainName;
         private static bool _isAsync;
         private static readonly object _lock;
 
@@ -25,7 +25,7 @@ namespace Lib.Log
         {
             LogRoot = GetUserPath();
             _dictionaryLog = new ConcurrentDictionary<string, NLog.Logger>();
-            windowsidentity = Environment.UserDomainName;
+            _userDomainName = Environment.UserDomainName;
             _lock = new object();
             LogManager.Configuration = new LoggingConfiguration();
         }
@@ -44,35 +44,35 @@ namespace Lib.Log
         {
             GetLogger(moduleName)
                 ?.Fatal(ex,
-                    $"{windowsidentity}|{DateTime.Now:yyyy-MM-dd HH:mm:ss fffff}|{Thread.CurrentThread.ManagedThreadId:D4}|Fatal|{msg}");
+                    $"{_userDomainName}|{DateTime.Now:yyyy-MM-dd HH:mm:ss fffff}|{Thread.CurrentThread.ManagedThreadId:D4}|Fatal|{msg}");
         }
 
         public static void Error(string moduleName, string msg, Exception ex = null)
         {
             GetLogger(moduleName)
                 ?.Error(ex,
-                    $"{windowsidentity}|{DateTime.Now:yyyy-MM-dd HH:mm:ss fffff}|{Thread.CurrentThread.ManagedThreadId:D4}|Error|{msg}");
+                    $"{_userDomainName}|{DateTime.Now:yyyy-MM-dd HH:mm:ss fffff}|{Thread.CurrentThread.ManagedThreadId:D4}|Error|{msg}");
         }
 
         public static void Info(string moduleName, string msg, Exception ex = null)
         {
             GetLogger(moduleName)
                 ?.Info(ex,
-                    $"{windowsidentity}|{DateTime.Now:yyyy-MM-dd HH:mm:ss fffff}|{Thread.CurrentThread.ManagedThreadId:D4}|Info|{msg}");
+                    $"{_userDomainName}|{DateTime.Now:yyyy-MM-dd HH:mm:ss fffff}|{Thread.CurrentThread.ManagedThreadId:D4}|Info|{msg}");
         }
 
         public static void Warning(string moduleName, string msg, Exception ex = null)
         {
             GetLogger(moduleName)
                 ?.Warn(ex,
-                    $"{windowsidentity}|{DateTime.Now:yyyy-MM-dd HH:mm:ss fffff}|{Thread.CurrentThread.ManagedThreadId:D4}|Warning|{msg}");
+                    $"{_userDomainName}|{DateTime.Now:yyyy-MM-dd HH:mm:ss fffff}|{Thread.CurrentThread.ManagedThreadId:D4}|Warning|{msg}");
         }
 
         public static void Debug(string moduleName, string msg, Exception ex = null)
         {
             GetLogger(moduleName)
                 ?.Debug(ex,
-                    $"{windowsidentity}|{DateTime.Now:yyyy-MM-dd HH:mm:ss fffff}|{Thread.CurrentThread.ManagedThreadId:D4}|Debug|{msg}");
+                    $"{_userDomainName}|{DateTime.Now:yyyy-MM-dd HH:mm:ss fffff}|{Thread.CurrentThread.ManagedThreadId:D4}|Debug|{msg}");
         }
 
         private static NLog.Logger GetLogger(string moduleName)
