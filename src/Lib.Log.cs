@@ -149,9 +149,6 @@ namespace Lib.Log
                                     BufferSize = 100,
                                     FlushTimeout = 10000
                                 };
-                                // In buffered mode the wrapper is added here and again below under
-                                // the same name; the second call replaces this registration.
-                                LogManager.Configuration.AddTarget(moduleName, wrapper);
                             }
 
                             LogManager.Configuration.AddRule(LogLevel.Debug, LogLevel.Fatal, wrapper, moduleName);
